@@ -15,7 +15,6 @@ using System.Reflection;
 using QuikLauncher.Resources;
 using System.Resources;
 using System.Globalization;
-using QuikLauncher.Annotations;
 
 namespace QuikLauncher
 {
@@ -25,8 +24,8 @@ namespace QuikLauncher
 
         private QuikWorker()
         {
-            _resourceManager = Localization.ResourceManager;
-            _currentCulture = Localization.Culture;
+            _resourceManager = QuikLauncher.Resources.Localization.ResourceManager;
+            _currentCulture = QuikLauncher.Resources.Localization.Culture;
             if (_currentCulture == null)
                 _currentCulture = CultureInfo.CurrentCulture;
 
@@ -71,7 +70,7 @@ namespace QuikLauncher
                     port.Security.Transport.ClientCredentialType = System.ServiceModel.HttpClientCredentialType.None;
                     port.Security.Transport.ProxyCredentialType = System.ServiceModel.HttpProxyCredentialType.None;
                     port.Security.Message.ClientCredentialType = System.ServiceModel.MessageCredentialType.UserName;
-                    var endPoint = new System.ServiceModel.EndpointAddress("http://launcher.example:8000/QuikLauncherService/QuikLauncherService.svc");
+                    var endPoint = new System.ServiceModel.EndpointAddress(Properties.Settings.Default.QuikLauncherServiceAddress);
                     _service = new QuikLauncherServiceClient(port, endPoint);
                 }
                 return _service;

@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Linq;
+using QuikLauncher;
+using QuikLauncher.Singleton;
+using Xunit;
+
+namespace QuikLauncher.Tests
+{
+    public class WorkerTests : IDisposable
+    {
+        private readonly QuikWorker _worker = Singleton<QuikWorker>.Instance;
+        private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+
+        public WorkerTests()
+        {
+            _worker._quikDirectory = _dir;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+        }
+
+        [Fact]
+        public void Service_UsesTheConfiguredAddress()
+        {
+            Assert.Equal("http://127.0.0.1:18731/QuikLauncherService/QuikLauncherService.svc", _worker.Service.Endpoint.Address.Uri.ToString());
+        }
+
+        [Fact]
+        public void WrittenRoute_IsReadBack_AndOtherLinesStay()
+        {
+            var ini = Path.Combine(_dir, "info.ini");
+            File.WriteAllLines(ini, new[] { "[Main]", "Lang=ru", "[Trade]", "IP=10.0.0.1", "Timeout=30", "[View]", "Port=1" });
+
+            QuikIniHelper.WriteTradeIP(_dir, new QuikConfigIP { IP = "127.0.0.2", Port = 15100, AuthName = "srv2" });
+
+            var ip = _worker.GetCurentIP();
+            Assert.Equal("127.0.0.2", ip.IP);
+            Assert.Equal(15100, ip.Port);
+            Assert.Equal("srv2", ip.AuthName);
+            var text = File.ReadAllText(ini);
+            Assert.Contains("Lang=ru", text);
+            Assert.Contains("Timeout=30", text);
+            Assert.Contains("[View]\r\nPort=1".Replace("\r\n", Environment.NewLine), text);
+            Assert.DoesNotContain("10.0.0.1", text);
+        }
+
+        [Fact]
+        public void GetCurentIP_IsNullWithoutConfig()
+        {
+            Assert.Null(_worker.GetCurentIP());
+        }
+
+        [Fact]
+        public void CleanUpQuikFolder_RemovesTempFilesButTheKeptOnes()
+        {
+            var names = new[] { "par.dat", "sec.dat", "classes.dat", "metastock.dat", "alerts.dat", "trade.log", "info.exe", "info.ini" };
+            foreach (var name in names)
+                File.WriteAllText(Path.Combine(_dir, name), "x");
+
+            _worker.CleanUpQuikFolder();
+
+            Assert.Equal(new[] { "classes.dat", "info.exe", "info.ini", "metastock.dat", "par.dat", "sec.dat" },
+                Array.ConvertAll(Directory.GetFiles(_dir), Path.GetFileName).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void CleanUpLogFolder_RemovesOnlyLogsOlderThan14Days()
+        {
+            var previous = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(_dir);
+            try
+            {
+                var logs = Directory.CreateDirectory("logs").FullName;
+                var old = Path.Combine(logs, "old.log");
+                var recent = Path.Combine(logs, "recent.log");
+                File.WriteAllText(old, "x");
+                File.WriteAllText(recent, "x");
+                // Mono on Linux takes the creation time from the last write time.
+                foreach (var file in new[] { Tuple.Create(old, -15), Tuple.Create(recent, -13) })
+                {
+                    File.SetCreationTime(file.Item1, DateTime.Today.AddDays(file.Item2));
+                    File.SetLastWriteTime(file.Item1, DateTime.Today.AddDays(file.Item2));
+                }
+
+                _worker.CleanUpLogFolder();
+
+                Assert.False(File.Exists(old));
+                Assert.True(File.Exists(recent));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(previous);
+            }
+        }
+    }
+}
