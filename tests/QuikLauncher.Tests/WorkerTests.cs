@@ -7,18 +7,25 @@ using Xunit;
 
 namespace QuikLauncher.Tests
 {
+    /// <summary>
+    /// Each test runs in a new temporary folder, the terminal's folder and the current one.
+    /// </summary>
+    [Collection("Launcher")]
     public class WorkerTests : IDisposable
     {
         private readonly QuikWorker _worker = Singleton<QuikWorker>.Instance;
         private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+        private readonly string _previousDir = Directory.GetCurrentDirectory();
 
         public WorkerTests()
         {
             _worker._quikDirectory = _dir;
+            Directory.SetCurrentDirectory(_dir);
         }
 
         public void Dispose()
         {
+            Directory.SetCurrentDirectory(_previousDir);
             Directory.Delete(_dir, true);
         }
 
@@ -69,31 +76,22 @@ namespace QuikLauncher.Tests
         [Fact]
         public void CleanUpLogFolder_RemovesOnlyLogsOlderThan14Days()
         {
-            var previous = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(_dir);
-            try
+            var logs = Directory.CreateDirectory("logs").FullName;
+            var old = Path.Combine(logs, "old.log");
+            var recent = Path.Combine(logs, "recent.log");
+            File.WriteAllText(old, "x");
+            File.WriteAllText(recent, "x");
+            // Mono on Linux takes the creation time from the last write time.
+            foreach (var file in new[] { Tuple.Create(old, -15), Tuple.Create(recent, -13) })
             {
-                var logs = Directory.CreateDirectory("logs").FullName;
-                var old = Path.Combine(logs, "old.log");
-                var recent = Path.Combine(logs, "recent.log");
-                File.WriteAllText(old, "x");
-                File.WriteAllText(recent, "x");
-                // Mono on Linux takes the creation time from the last write time.
-                foreach (var file in new[] { Tuple.Create(old, -15), Tuple.Create(recent, -13) })
-                {
-                    File.SetCreationTime(file.Item1, DateTime.Today.AddDays(file.Item2));
-                    File.SetLastWriteTime(file.Item1, DateTime.Today.AddDays(file.Item2));
-                }
-
-                _worker.CleanUpLogFolder();
-
-                Assert.False(File.Exists(old));
-                Assert.True(File.Exists(recent));
+                File.SetCreationTime(file.Item1, DateTime.Today.AddDays(file.Item2));
+                File.SetLastWriteTime(file.Item1, DateTime.Today.AddDays(file.Item2));
             }
-            finally
-            {
-                Directory.SetCurrentDirectory(previous);
-            }
+
+            _worker.CleanUpLogFolder();
+
+            Assert.False(File.Exists(old));
+            Assert.True(File.Exists(recent));
         }
     }
 }
