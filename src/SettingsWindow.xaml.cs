@@ -70,6 +70,11 @@ namespace QuikLauncher
             _resourceManager = QuikLauncher.Resources.Localization.ResourceManager;
             _currentCulture = QuikLauncher.Resources.Localization.Culture;
             _settings = (Settings)settings.Clone();
+            srvr1Check.IsChecked = _settings.Server1Check;
+            srvr2Check.IsChecked = _settings.Server2Check;
+            checkIpCfgChk.IsChecked = _settings.CheckIPCfgFile;
+            clearTempFilesChk.IsChecked = _settings.CleanUpOnStart;
+            minimizeToTrayChk.IsChecked = _settings.MinimizeToTray;
             _m1Pref = m1IsAiring.Item1;
             _b7Pref = b7IsAiring.Item1;
 

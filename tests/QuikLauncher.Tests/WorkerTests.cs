@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Resources;
 using QuikLauncher;
 using QuikLauncher.Singleton;
 using Xunit;
@@ -92,6 +94,41 @@ namespace QuikLauncher.Tests
 
             Assert.False(File.Exists(old));
             Assert.True(File.Exists(recent));
+        }
+
+        [Fact]
+        public void SavedSettings_AreWhatTheNextLoadBrings()
+        {
+            _worker.UpdateSettings(true, false, false, true, false, false, "ru-RU");
+            _worker.SaveSettings();
+            _worker.UpdateSettings(false, true, true, false, true, true, "en-US");
+
+            _worker.LoadSettings();
+
+            var settings = _worker.Settings;
+            Assert.Equal(new object[] { true, false, false, true, false, false, "ru-RU" },
+                new object[] { settings.ShowAdditionalInfoInLog, settings.CheckIPCfgFile, settings.CleanUpOnStart, settings.Server1Check, settings.Server2Check, settings.MinimizeToTray, settings.Culture });
+            Assert.Equal(5, settings.IPData.IPList.Count);
+        }
+
+        [Fact]
+        public void UnreadableSettingsFile_GivesTheDefaults()
+        {
+            File.WriteAllText("Settings.bin", "not a settings file");
+            string logged = null;
+            EventHandler<LogEventArgs> onLog = (s, e) => logged = logged ?? e.Message;
+            _worker.WriteLog += onLog;
+
+            _worker.LoadSettings();
+
+            _worker.WriteLog -= onLog;
+            var settings = _worker.Settings;
+            Assert.Equal(new object[] { false, true, true, true, true, true, 100L, 100 },
+                new object[] { settings.ShowAdditionalInfoInLog, settings.CheckIPCfgFile, settings.CleanUpOnStart, settings.Server1Check, settings.Server2Check, settings.MinimizeToTray, settings.PingTimeLimit, settings.Count });
+            Assert.Equal(5, settings.IPData.IPList.Count);
+            // The worker speaks the culture last saved.
+            var resources = new ResourceManager("QuikLauncher.Resources.Localization", typeof(QuikWorker).Assembly);
+            Assert.Contains(logged, new[] { "en-US", "ru-RU" }.Select(c => resources.GetString("_settingsToDefCorrupt", new CultureInfo(c))));
         }
     }
 }
