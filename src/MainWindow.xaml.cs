@@ -83,6 +83,7 @@ namespace QuikLauncher
             // it. The token source is created first because that handler uses it.
             Initialized += TestWindow_Initialized;
             _worker.PropertyChanged += _worker_PropertyChanged;
+            _worker.WriteLog += (s, e) => WriteLog(e.Message, e.Layer, e.Data);
 
             _tokenSource = new CancellationTokenSource();
 
