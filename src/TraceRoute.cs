@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 
@@ -57,8 +58,10 @@ namespace QuikLauncher
                 {
                     for (var ttl = 1; ttl <= _maxHops; ttl++)
                     {
+                        // Timed by hand: a reply from a hop on the way carries no round trip time.
+                        var watch = Stopwatch.StartNew();
                         var reply = ping.Send(HostNameOrAddress, _timeout, new byte[32], new PingOptions(ttl, true));
-                        _nodes.Add(new TracertNode(reply.Address == null ? null : reply.Address.ToString(), reply.RoundtripTime, reply.Status));
+                        _nodes.Add(new TracertNode(reply.Address == null ? null : reply.Address.ToString(), watch.ElapsedMilliseconds, reply.Status));
                         if (reply.Status == IPStatus.Success)
                             break;
                     }
