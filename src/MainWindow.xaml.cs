@@ -224,7 +224,7 @@ namespace QuikLauncher
                     Utils_WPF.Invoke(Dispatcher, () =>
                     {
                         var currentIni = _worker.GetCurentIP();
-                        if (_worker.Settings.IPData.IPList != null)
+                        if (currentIni != null && _worker.Settings.IPData.IPList != null)
                         {
                             IP curIP = _worker.Settings.IPData.IPList.FirstOrDefault(a => a.IPName == currentIni.IP);
                             SwitchCurrentServer(curIP);
@@ -437,7 +437,7 @@ namespace QuikLauncher
                         pingMessages.Add(
                             Utils.Frm(_resourceManager.GetString("_routIsNotAvailable", _currentCulture),
                                 boundIP == null ? string.Empty : boundIP.ServerName,
-                                bestInfo.IP.ServerName
+                                bestInfo == null ? string.Empty : bestInfo.IP.ServerName
                             ));
                     }
                     else
@@ -446,7 +446,7 @@ namespace QuikLauncher
                         pingMessages.Add(
                             Utils.Frm(_resourceManager.GetString("_routIsNotAvailableServ", _currentCulture),
                                 boundIP == null ? string.Empty : boundIP.ServerName,
-                                bestInfo.IP.ServerName
+                                bestInfo == null ? string.Empty : bestInfo.IP.ServerName
                             ));
                     }
                 }
@@ -472,7 +472,7 @@ namespace QuikLauncher
                                 pingMessages.Add(
                                     Utils.Frm(_resourceManager.GetString("_routIsUnstable", _currentCulture),
                                         boundIP == null ? string.Empty : boundIP.ServerName,
-                                        bestInfo.IP.ServerName
+                                        bestInfo == null ? string.Empty : bestInfo.IP.ServerName
                                     ));
                             }
                             else
@@ -481,7 +481,7 @@ namespace QuikLauncher
                                 pingMessages.Add(
                                     Utils.Frm(_resourceManager.GetString("_routIsUnstableServ", _currentCulture),
                                         boundIP == null ? string.Empty : boundIP.ServerName,
-                                        bestInfo.IP.ServerName
+                                        bestInfo == null ? string.Empty : bestInfo.IP.ServerName
                                     ));
                             }
                         }
@@ -534,8 +534,9 @@ namespace QuikLauncher
 
         /// <summary>
         /// The task completes true after a route is chosen or the current one is found best, and
-        /// false when no route list is loaded. It is canceled as soon as the token fires, even
-        /// while this work is still pinging. Callers minimise the window only on true.
+        /// false when no route list is loaded or no route answers. It is canceled as soon as the
+        /// token fires, even while this work is still pinging. Callers minimise the window only on
+        /// true.
         /// </summary>
         private Task<bool> ConnectToBestServer(CancellationToken token, 
                                                string preferedServer = null, 
@@ -560,7 +561,7 @@ namespace QuikLauncher
 
                 if (_worker.Settings.IPData.IPList != null)
                 {
-                    IP currentIP = _worker.Settings.IPData.ActiveIPList.FirstOrDefault(s => s.IPName == quikIP.IP && s.Port == quikIP.Port);
+                    IP currentIP = _worker.Settings.IPData.ActiveIPList.FirstOrDefault(s => quikIP != null && s.IPName == quikIP.IP && s.Port == quikIP.Port);
                     if (currentIP == null)
                     {
                         currentIP = _worker.Settings.IPData.IPList.FirstOrDefault();
@@ -634,6 +635,12 @@ namespace QuikLauncher
                             if (bestIP == null)
                             {
                                 WriteLog(_resourceManager.GetString("_noBetterConn", _currentCulture), LogLayer.CriticalExpand);
+                                Utils_WPF.Invoke(Dispatcher, () =>
+                                {
+                                    Processing = false;
+                                }, DispatcherPriority.Normal);
+                                tcs.SetResult(false);
+                                ctr.Dispose();
                                 return;
                             }
 
@@ -663,12 +670,12 @@ namespace QuikLauncher
                                     Processing = false;
                                     if (!connectToCurrentServer)
                                     {
-                                        _currentBest = bestIP.IP;
+                                        _currentBest = bestIP?.IP;
                                         // A server is marked active only when the terminal was
                                         // actually started.
                                         if (_worker.StartQuik(cleanUp))
                                         {
-                                            SwitchCurrentServer(bestIP.IP);
+                                            SwitchCurrentServer(bestIP?.IP);
                                         }
                                     }
                                 }

@@ -364,11 +364,7 @@ namespace QuikLauncher
             try
             {
                 Settings = Utils.DeserializeFromFile<Settings>(_settingsPath);
-                Settings.IPData = Service.GetIPData();
-                if(_currentCulture == null)
-                {
-                    _currentCulture = new CultureInfo(Settings.Culture);
-                }
+                _currentCulture = new CultureInfo(Settings.Culture);
             }
             catch (Exception)
             {
@@ -385,19 +381,19 @@ namespace QuikLauncher
                 {
                     _currentCulture = CultureInfo.CurrentCulture;
                 }
-                try
-                {
-                    Settings.IPData = Service.GetIPData();
-                }
-                catch (System.ServiceModel.EndpointNotFoundException exNotFound)
-                {
-                    OnWriteLog(exNotFound.Message, LogLayer.Debug);
-                    OnWriteLog(_resourceManager.GetString("_connectionTroubleMsg", _currentCulture), LogLayer.CriticalExpand);
-                }
-                catch(Exception e)
-                {
-                    OnWriteLog(e.Message, LogLayer.CriticalExpand);
-                }
+            }
+            try
+            {
+                Settings.IPData = Service.GetIPData();
+            }
+            catch (System.ServiceModel.EndpointNotFoundException exNotFound)
+            {
+                OnWriteLog(exNotFound.Message, LogLayer.Debug);
+                OnWriteLog(_resourceManager.GetString("_connectionTroubleMsg", _currentCulture), LogLayer.CriticalExpand);
+            }
+            catch(Exception e)
+            {
+                OnWriteLog(e.Message, LogLayer.CriticalExpand);
             }
         }
 
@@ -424,8 +420,9 @@ namespace QuikLauncher
 
             var SB = new StringBuilder();
 
-            var query = new ManagementObjectSearcher("select * from Win32_OperatingSystem");
-            foreach (ManagementObject mo in query.Get())
+            using (var query = new ManagementObjectSearcher("select * from Win32_OperatingSystem"))
+            using (var results = query.Get())
+            foreach (ManagementObject mo in results)
             {
                 if (mo["Caption"] != null)
                 {
@@ -481,7 +478,7 @@ namespace QuikLauncher
         protected void RaisePropertyChangedStr(string propertyName)
         {
             if (PropertyChanged != null)
-                PropertyChanged(null, new PropertyChangedEventArgs(propertyName));
+                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
         }
 
         protected void RaisePropertyChanged(Expression<Func<object>> expression)

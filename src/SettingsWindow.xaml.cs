@@ -255,11 +255,11 @@ namespace QuikLauncher
                 {
                     // With only one group checked, only active addresses whose ServerPrefix equals
                     // that checkbox's Tag are traced.
-                    ipList = _settings.IPData.ActiveIPList.Where(s => s.ServerPrefix == srvr1Check.Tag.ToString()).Where(a => a.IsActive).ToList();
+                    ipList = _settings.IPData.ActiveIPList.Where(s => s.ServerPrefix == (string)srvr1Check.Tag).Where(a => a.IsActive).ToList();
                 }
                 if (srvr2Check.IsChecked.Value)
                 {
-                    ipList = _settings.IPData.ActiveIPList.Where(s => s.ServerPrefix == srvr2Check.Tag.ToString()).Where(a => a.IsActive).ToList();
+                    ipList = _settings.IPData.ActiveIPList.Where(s => s.ServerPrefix == (string)srvr2Check.Tag).Where(a => a.IsActive).ToList();
                 }
 
                 // If the chosen group has no active addresses, the whole ActiveIPList is traced
@@ -292,12 +292,12 @@ namespace QuikLauncher
             {
                 try
                 {
+                    // The counter takes every trace before the first starts, so it reaches zero
+                    // only when the last one is done.
+                    System.Threading.Interlocked.Add(ref _traceCount, ipList.Count);
                     for (int j = 0; j < ipList.Count; j++)
                     {
                         var ipItem = ipList[j];
-                        // The counter goes up before StartTrace, so a Done event for this trace
-                        // always finds it counted.
-                        System.Threading.Interlocked.Increment(ref _traceCount);
 
                         var t  = new TraceRoute();
                         t.tracert.Done += Tracert_Done;
@@ -347,8 +347,7 @@ namespace QuikLauncher
 
             // Only the decrement that brings the counter to zero logs completion, clears
             // TraceRunning and enables saving.
-            Interlocked.Decrement(ref _traceCount);
-            if (_traceCount == 0) 
+            if (Interlocked.Decrement(ref _traceCount) == 0) 
             {
                 WriteLog(_resourceManager.GetString("_traceComplete", _currentCulture));
                 Utils_WPF.Invoke(Dispatcher, () =>

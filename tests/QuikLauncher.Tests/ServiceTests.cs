@@ -13,18 +13,28 @@ namespace QuikLauncher.Tests
     public sealed class RouteServiceFixture : IDisposable
     {
         public readonly string EventsFile = Path.GetTempFileName();
-        private readonly RouteService _service;
+        private RouteService _service;
 
         public RouteServiceFixture()
+        {
+            StartService();
+        }
+
+        public void StartService()
         {
             _service = new RouteService(System.Configuration.ConfigurationManager.AppSettings["QuikLauncherServiceAddress"],
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "routes.txt"), EventsFile);
             _service.Start();
         }
 
-        public void Dispose()
+        public void StopService()
         {
             _service.Dispose();
+        }
+
+        public void Dispose()
+        {
+            StopService();
             File.Delete(EventsFile);
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -16,11 +17,13 @@ namespace QuikLauncher.Tests
     public class WorkerTests : IDisposable
     {
         private readonly QuikWorker _worker = Singleton<QuikWorker>.Instance;
+        private readonly RouteServiceFixture _fixture;
         private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
         private readonly string _previousDir = Directory.GetCurrentDirectory();
 
-        public WorkerTests()
+        public WorkerTests(RouteServiceFixture fixture)
         {
+            _fixture = fixture;
             _worker._quikDirectory = _dir;
             Directory.SetCurrentDirectory(_dir);
         }
@@ -109,6 +112,37 @@ namespace QuikLauncher.Tests
             Assert.Equal(new object[] { true, false, false, true, false, false, "ru-RU" },
                 new object[] { settings.ShowAdditionalInfoInLog, settings.CheckIPCfgFile, settings.CleanUpOnStart, settings.Server1Check, settings.Server2Check, settings.MinimizeToTray, settings.Culture });
             Assert.Equal(5, settings.IPData.IPList.Count);
+        }
+
+        [Fact]
+        public void SavedSettings_StayWhenTheServiceIsDown_AndTheirCultureSpeaks()
+        {
+            _worker.UpdateSettings(true, false, false, true, false, false, "en-US");
+            _worker.SaveSettings();
+            var saved = (Settings)_worker.Settings.Clone();
+            saved.Culture = "ru-RU";
+            Utils.SerializeToFile(saved, "Settings.bin");
+            var logged = new List<string>();
+            EventHandler<LogEventArgs> onLog = (s, e) => logged.Add(e.Message);
+            _worker.WriteLog += onLog;
+            _fixture.StopService();
+
+            try
+            {
+                _worker.LoadSettings();
+            }
+            finally
+            {
+                _fixture.StartService();
+                _worker.WriteLog -= onLog;
+            }
+
+            var settings = _worker.Settings;
+            Assert.Equal(new object[] { true, false, "ru-RU" }, new object[] { settings.ShowAdditionalInfoInLog, settings.Server2Check, settings.Culture });
+            Assert.Equal(5, settings.IPData.IPList.Count);
+            var resources = new ResourceManager("QuikLauncher.Resources.Localization", typeof(QuikWorker).Assembly);
+            Assert.Contains(resources.GetString("_connectionTroubleMsg", new CultureInfo("ru-RU")), logged);
+            Assert.Equal(5, _worker.Service.GetIPData().IPList.Count);
         }
 
         [Fact]
