@@ -223,7 +223,7 @@ namespace QuikLauncher
                 {
                     Utils_WPF.Invoke(Dispatcher, () =>
                     {
-                        var currentIni = _worker.GetCurentIP();
+                        var currentIni = _worker.GetCurrentIP();
                         if (currentIni != null && _worker.Settings.IPData.IPList != null)
                         {
                             IP curIP = _worker.Settings.IPData.IPList.FirstOrDefault(a => a.IPName == currentIni.IP);
@@ -412,7 +412,7 @@ namespace QuikLauncher
                 // ConnectToBestServer is still choosing the route, so it only counts itself. Real
                 // checks begin with the first timer tick, one period later.
                 if (_pingTimerCount == 1) return;
-                QuikConfigIP quikIP = _worker.GetCurentIP();
+                QuikConfigIP quikIP = _worker.GetCurrentIP();
                 if (quikIP == null || quikIP.IP.IsNullOrWhiteSpace())
                 {
                     WriteLog(_resourceManager.GetString("_noRoutSelectedInConfig", _currentCulture), LogLayer.CriticalExpand);
@@ -555,7 +555,7 @@ namespace QuikLauncher
                 }, DispatcherPriority.Normal);
 
                 ReadIPList();
-                QuikConfigIP quikIP = _worker.GetCurentIP();
+                QuikConfigIP quikIP = _worker.GetCurrentIP();
                 IPPerformanceInfo bestIP = null;
                 bool connectToCurrentServer = false;
 

@@ -20,7 +20,7 @@ namespace QuikLauncher
 {
     public class QuikWorker : INotifyPropertyChanged
     {
-        #region Singelton
+        #region Singleton
 
         private QuikWorker()
         {
@@ -59,19 +59,19 @@ namespace QuikLauncher
             {
                 if (_service == null)
                 {
-                    var port = new System.ServiceModel.WSHttpBinding();
-                    port.MessageEncoding = System.ServiceModel.WSMessageEncoding.Mtom;
-                    port.ReaderQuotas.MaxDepth = 64;
-                    port.ReaderQuotas.MaxStringContentLength = 16384;
-                    port.ReaderQuotas.MaxArrayLength = 16384;
-                    port.ReaderQuotas.MaxBytesPerRead = 4096;
-                    port.ReaderQuotas.MaxNameTableCharCount = 16384;
-                    port.Security.Mode = System.ServiceModel.SecurityMode.None;
-                    port.Security.Transport.ClientCredentialType = System.ServiceModel.HttpClientCredentialType.None;
-                    port.Security.Transport.ProxyCredentialType = System.ServiceModel.HttpProxyCredentialType.None;
-                    port.Security.Message.ClientCredentialType = System.ServiceModel.MessageCredentialType.UserName;
+                    var binding = new System.ServiceModel.WSHttpBinding();
+                    binding.MessageEncoding = System.ServiceModel.WSMessageEncoding.Mtom;
+                    binding.ReaderQuotas.MaxDepth = 64;
+                    binding.ReaderQuotas.MaxStringContentLength = 16384;
+                    binding.ReaderQuotas.MaxArrayLength = 16384;
+                    binding.ReaderQuotas.MaxBytesPerRead = 4096;
+                    binding.ReaderQuotas.MaxNameTableCharCount = 16384;
+                    binding.Security.Mode = System.ServiceModel.SecurityMode.None;
+                    binding.Security.Transport.ClientCredentialType = System.ServiceModel.HttpClientCredentialType.None;
+                    binding.Security.Transport.ProxyCredentialType = System.ServiceModel.HttpProxyCredentialType.None;
+                    binding.Security.Message.ClientCredentialType = System.ServiceModel.MessageCredentialType.UserName;
                     var endPoint = new System.ServiceModel.EndpointAddress(Properties.Settings.Default.QuikLauncherServiceAddress);
-                    _service = new QuikLauncherServiceClient(port, endPoint);
+                    _service = new QuikLauncherServiceClient(binding, endPoint);
                 }
                 return _service;
             }
@@ -147,7 +147,7 @@ namespace QuikLauncher
                 {
                     foreach (var fi in di.GetFiles("*", SearchOption.TopDirectoryOnly)
                         .Where(s => (s.Extension == ".dat" || s.Extension == ".log"))
-                        .Where(f => Enumerable.Contains(exceptions, f.Name) == false))
+                        .Where(f => !exceptions.Contains(f.Name)))
                     {
                         fi.Delete();
                     }
@@ -183,7 +183,7 @@ namespace QuikLauncher
                     _proc.Start();
                     try
                     {
-                        Service.LogEvent("info", LastCommandName, Utils.FrmQt("quikIP: {0}", Utils.ToStringDebug(GetCurentIP())), null);
+                        Service.LogEvent("info", LastCommandName, Utils.FrmQt("quikIP: {0}", Utils.ToStringDebug(GetCurrentIP())), null);
                     }
                     catch (Exception sendLog)
                     {
@@ -214,7 +214,7 @@ namespace QuikLauncher
                     _proc.Start();
                     try
                     {
-                        Service.LogEvent("info", LastCommandName, Utils.FrmQt("quikIP: {0}", Utils.ToStringDebug(GetCurentIP())), null);
+                        Service.LogEvent("info", LastCommandName, Utils.FrmQt("quikIP: {0}", Utils.ToStringDebug(GetCurrentIP())), null);
                     }
                     catch (Exception sendLog)
                     {
@@ -275,7 +275,7 @@ namespace QuikLauncher
                     return true;
 
                 var processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(QuikPath(String.Empty)));
-                _proc = Enumerable.FirstOrDefault(processes, p => p.MainModule.FileName == QuikPath(FindQuikDirectory()));
+                _proc = processes.FirstOrDefault(p => p.MainModule.FileName == QuikPath(FindQuikDirectory()));
                 if (_proc != null)
                 {
                     _proc.EnableRaisingEvents = true;
@@ -291,7 +291,7 @@ namespace QuikLauncher
             return result;
         }
 
-        public QuikConfigIP GetCurentIP()
+        public QuikConfigIP GetCurrentIP()
         {
             return QuikIniHelper.ReadTradeIP(QuikDirectory);
         }
@@ -373,9 +373,9 @@ namespace QuikLauncher
                 else
                     OnWriteLog(_resourceManager.GetString("_settingsToDefNotFound", _currentCulture), LogLayer.User);
 
-                var monthForUpdate = 100;
+                var pingTimeLimit = 100;
 
-                Settings = new Settings("127.0.0.1", 14444, new IPDataSet(), monthForUpdate, 100, false, true, true, true, CultureInfo.CurrentCulture.Name,true,true);
+                Settings = new Settings("127.0.0.1", 14444, new IPDataSet(), pingTimeLimit, 100, false, true, true, true, CultureInfo.CurrentCulture.Name,true,true);
 
                 if (_currentCulture == null)
                 {
@@ -414,8 +414,10 @@ namespace QuikLauncher
                 return;
             }
             else
-            {var message = Utils.Frm(_resourceManager.GetString("_unhandledErrMsg", _currentCulture), Utils.MessageEx(exception, true));
-                Utils_WPF.BeginInvoke(System.Windows.Application.Current.Dispatcher, () => { MessageBox.Show(message, _resourceManager.GetString("_error", _currentCulture) , MessageBoxButton.OK, MessageBoxImage.Information); }, DispatcherPriority.Normal); }
+            {
+                var message = Utils.Frm(_resourceManager.GetString("_unhandledErrMsg", _currentCulture), Utils.MessageEx(exception, true));
+                Utils_WPF.BeginInvoke(System.Windows.Application.Current.Dispatcher, () => { MessageBox.Show(message, _resourceManager.GetString("_error", _currentCulture), MessageBoxButton.OK, MessageBoxImage.Information); }, DispatcherPriority.Normal);
+            }
             _logger.Error(Utils.ToStringEx(exception));
 
             var SB = new StringBuilder();

@@ -48,7 +48,7 @@ namespace QuikLauncher.Tests
 
             QuikIniHelper.WriteTradeIP(_dir, new QuikConfigIP { IP = "127.0.0.2", Port = 15100, AuthName = "srv2" });
 
-            var ip = _worker.GetCurentIP();
+            var ip = _worker.GetCurrentIP();
             Assert.Equal("127.0.0.2", ip.IP);
             Assert.Equal(15100, ip.Port);
             Assert.Equal("srv2", ip.AuthName);
@@ -60,9 +60,9 @@ namespace QuikLauncher.Tests
         }
 
         [Fact]
-        public void GetCurentIP_IsNullWithoutConfig()
+        public void GetCurrentIP_IsNullWithoutConfig()
         {
-            Assert.Null(_worker.GetCurentIP());
+            Assert.Null(_worker.GetCurrentIP());
         }
 
         [Fact]
