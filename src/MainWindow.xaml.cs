@@ -81,7 +81,7 @@ namespace QuikLauncher
             _currentCulture = QuikLauncher.Resources.Localization.Culture;
             // Initialized is raised during InitializeComponent, so the handler is attached before
             // it. The token source is created first because that handler uses it.
-            Initialized += TestWindow_Initialized;
+            Initialized += MainWindow_Initialized;
             _worker.PropertyChanged += _worker_PropertyChanged;
             _worker.WriteLog += (s, e) => WriteLog(e.Message, e.Layer, e.Data);
 
@@ -106,7 +106,7 @@ namespace QuikLauncher
             RaisePropertyChangedStr(e.PropertyName);
         }
 
-        void TestWindow_Initialized(object sender, EventArgs e)
+        void MainWindow_Initialized(object sender, EventArgs e)
         {
             WriteLog(_resourceManager.GetString("_qlStartSuccess", _currentCulture), LogLayer.User);
 
@@ -117,7 +117,7 @@ namespace QuikLauncher
                 _settingCheckTimer = new System.Threading.Timer(OnCheckSettings, null, TimeSpan.FromMinutes(4), TimeSpan.FromMinutes(4));
 
                 HandleActivities();
-                PeriocicalPingInitialize();
+                PeriodicalPingInitialize();
 
                 CultureInfo ci = null;
 
@@ -149,7 +149,7 @@ namespace QuikLauncher
                     _currentCulture = ci;
                 }
 
-                string preferedServer = string.Empty;
+                string preferredServer = string.Empty;
                 if (_worker.Settings.IPData.IPList != null)
                 {
                     // "M1" is shown as is; a match by the current Name instead shows the generic
@@ -183,12 +183,12 @@ namespace QuikLauncher
                     // preference stays empty and every server competes.
                     if (!_worker.Settings.Server1Check)
                     {
-                        preferedServer = _worker.Settings.IPData.ActiveIPList.Select(s => s.ServerPrefix).Where(p => p == "B7" | p == B7Status.Name).FirstOrDefault();
+                        preferredServer = _worker.Settings.IPData.ActiveIPList.Select(s => s.ServerPrefix).Where(p => p == "B7" | p == B7Status.Name).FirstOrDefault();
                     }
 
                     if (!_worker.Settings.Server2Check)
                     {
-                        preferedServer = _worker.Settings.IPData.ActiveIPList.Select(s => s.ServerPrefix).Where(p => p == "M1" | p == M1Status.Name).FirstOrDefault();
+                        preferredServer = _worker.Settings.IPData.ActiveIPList.Select(s => s.ServerPrefix).Where(p => p == "M1" | p == M1Status.Name).FirstOrDefault();
                     }
                 }
 
@@ -199,7 +199,7 @@ namespace QuikLauncher
                     if (_worker.Settings.CleanUpOnStart)
                         _worker.CleanUpQuikFolder();
 
-                    ConnectToBestServer(_tokenSource.Token, preferedServer).ContinueWith(t =>
+                    ConnectToBestServer(_tokenSource.Token, preferredServer).ContinueWith(t =>
                     {
                         if (t.Result)
                         {
@@ -378,7 +378,7 @@ namespace QuikLauncher
         /// With a debugger attached the period drops to 10 seconds. The direct call after Start
         /// counts as the first tick.
         /// </summary>
-        void PeriocicalPingInitialize()
+        void PeriodicalPingInitialize()
         {
             TimeSpan span;
 
@@ -388,18 +388,18 @@ namespace QuikLauncher
                 span = TimeSpan.FromMinutes(4);
 
             _pingTimer = new Timer(span.TotalMilliseconds);
-            _pingTimer.Elapsed += PeriocicalPingTimer_Elapsed;
+            _pingTimer.Elapsed += PeriodicalPingTimer_Elapsed;
             _pingTimer.Start();
-            PeriocicalPingTimer_Elapsed(_pingTimer, null);
+            PeriodicalPingTimer_Elapsed(_pingTimer, null);
         }
 
         /// <summary>
         /// Runs on a thread-pool thread on each tick, and once directly from
-        /// PeriocicalPingInitialize. The flag makes a tick that arrives while the previous one is
+        /// PeriodicalPingInitialize. The flag makes a tick that arrives while the previous one is
         /// still pinging return at once. The finally block clears the flag on every exit path,
         /// including the early returns.
         /// </summary>
-        private void PeriocicalPingTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        private void PeriodicalPingTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             if (_pingTimer_Elapsed_Executing)
                 return;
@@ -539,7 +539,7 @@ namespace QuikLauncher
         /// true.
         /// </summary>
         private Task<bool> ConnectToBestServer(CancellationToken token, 
-                                               string preferedServer = null, 
+                                               string preferredServer = null, 
                                                bool cleanUp = false)
         {
             TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
@@ -569,14 +569,14 @@ namespace QuikLauncher
                     // With no preference, every server with active routes competes; otherwise only
                     // the preferred one does.
                     List<string> loginServer = new List<string>();
-                    if (string.IsNullOrEmpty(preferedServer))
+                    if (string.IsNullOrEmpty(preferredServer))
                     {
                         IEnumerable<string> pingIPServers = _worker.Settings.IPData.ActiveIPList.Select(i => i.ServerPrefix).Distinct();
                         loginServer.AddRange(pingIPServers);
                     }
                     else
                     {
-                        loginServer.Add(preferedServer);
+                        loginServer.Add(preferredServer);
                     }
 
                     IEnumerable<string> sameServer = _worker.Settings.IPData.ActiveIPList.Select(i => i.ServerPrefix).Intersect(loginServer);
@@ -872,14 +872,14 @@ namespace QuikLauncher
         {
             if (bestIPList.Count != 0)
             {
-                bestIP = GetBestIPFromDict(bestIPList);
+                bestIP = GetBestIPFromList(bestIPList);
                 WriteLog(Utils.Frm(_resourceManager.GetString("_routeSelect", _currentCulture), bestIP),
                          LogLayer.User);
                 return bestIP;
             }
             else if (bestOfTheBadIPList.Count != 0)
             {
-                bestIP = GetBestIPFromDict(bestOfTheBadIPList);
+                bestIP = GetBestIPFromList(bestOfTheBadIPList);
                 WriteLog(Utils.Frm(_resourceManager.GetString("_routeSelect", _currentCulture), bestIP),
                          LogLayer.User);
                 WriteLog(_resourceManager.GetString("_connNotSuit", _currentCulture), LogLayer.User);
@@ -897,7 +897,7 @@ namespace QuikLauncher
         /// average. On a full tie the earlier candidate stays. Example: A with 1 error at 20 ms and
         /// B with 0 errors at 80 ms gives B.
         /// </summary>
-        private IPPerformanceInfo GetBestIPFromDict(List<IPPerformanceInfo> best)
+        private IPPerformanceInfo GetBestIPFromList(List<IPPerformanceInfo> best)
         {
             var averagePing = 0d;
             var errorCount = 0;
@@ -931,28 +931,28 @@ namespace QuikLauncher
                 _serverSelected = string.Empty;
             }
 
-            foreach (var keyValuePair in best)
+            foreach (var candidate in best)
             {
                 if (firstAdr)
                 {
-                    averagePing = keyValuePair.AveragePing;
-                    errorCount = keyValuePair.ErrorsCount;
-                    result = keyValuePair;
+                    averagePing = candidate.AveragePing;
+                    errorCount = candidate.ErrorsCount;
+                    result = candidate;
                     firstAdr = false;
                     continue;
                 }
-                if (keyValuePair.ErrorsCount < errorCount)
+                if (candidate.ErrorsCount < errorCount)
                 {
-                    errorCount = keyValuePair.ErrorsCount;
-                    averagePing = keyValuePair.AveragePing;
-                    result = keyValuePair;
+                    errorCount = candidate.ErrorsCount;
+                    averagePing = candidate.AveragePing;
+                    result = candidate;
                     continue;
                 }
-                if (keyValuePair.ErrorsCount == errorCount & keyValuePair.AveragePing < averagePing)
+                if (candidate.ErrorsCount == errorCount & candidate.AveragePing < averagePing)
                 {
-                    errorCount = keyValuePair.ErrorsCount;
-                    averagePing = keyValuePair.AveragePing;
-                    result = keyValuePair;
+                    errorCount = candidate.ErrorsCount;
+                    averagePing = candidate.AveragePing;
+                    result = candidate;
                     continue;
                 }
             }
@@ -1236,7 +1236,7 @@ namespace QuikLauncher
 
         /// <summary>
         /// While Initial is true the start-up connection is still running, so the click only
-        /// records the server for GetBestIPFromDict. Afterwards the click reconnects to that server
+        /// records the server for GetBestIPFromList. Afterwards the click reconnects to that server
         /// and passes CleanUpOnStart as the clean-up flag.
         /// </summary>
         private void m1Btn_Click(object sender, RoutedEventArgs e)
@@ -1419,20 +1419,20 @@ namespace QuikLauncher
                         {
                             Utils_WPF.Invoke(Dispatcher, () =>
                             {
-                                string prTo = string.Empty;
+                                string preferredServer = string.Empty;
                                 if (_worker.Settings.IPData.IPList != null)
                                 {
                                     if (!_worker.Settings.Server1Check)
                                     {
-                                        prTo = _worker.Settings.IPData.ActiveIPList.Select(a => a.ServerPrefix).Where(p => p == "B7" | p == B7Status.Name).FirstOrDefault();
+                                        preferredServer = _worker.Settings.IPData.ActiveIPList.Select(a => a.ServerPrefix).Where(p => p == "B7" | p == B7Status.Name).FirstOrDefault();
                                     }
 
                                     if (!_worker.Settings.Server2Check)
                                     {
-                                        prTo = _worker.Settings.IPData.ActiveIPList.Select(a => a.ServerPrefix).Where(p => p == "M1" | p == M1Status.Name).FirstOrDefault();
+                                        preferredServer = _worker.Settings.IPData.ActiveIPList.Select(a => a.ServerPrefix).Where(p => p == "M1" | p == M1Status.Name).FirstOrDefault();
                                     }
                                 }
-                                ConnectToBestServer(_tokenSource.Token, prTo, _worker.Settings.CleanUpOnStart);
+                                ConnectToBestServer(_tokenSource.Token, preferredServer, _worker.Settings.CleanUpOnStart);
                             }, DispatcherPriority.Normal);
                         }
                     }
