@@ -26,7 +26,7 @@ namespace QuikLauncher
         /// </summary>
         public static readonly DependencyProperty M1InAirProperty = DependencyProperty.Register("M1InAir", typeof(bool), typeof(SettingsWindow), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
         public static readonly DependencyProperty B7InAirProperty = DependencyProperty.Register("B7InAir", typeof(bool), typeof(SettingsWindow), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
-        public static readonly DependencyProperty TraceRunninProperty = DependencyProperty.Register("TraceRunning", typeof(bool), typeof(SettingsWindow), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+        public static readonly DependencyProperty TraceRunningProperty = DependencyProperty.Register("TraceRunning", typeof(bool), typeof(SettingsWindow), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
         private Settings _settings;
         private int _traceCount = 0;
@@ -42,8 +42,8 @@ namespace QuikLauncher
 
         public bool TraceRunning
         {
-            get { return (bool)GetValue(TraceRunninProperty); }
-            set { SetValue(TraceRunninProperty, value); }
+            get { return (bool)GetValue(TraceRunningProperty); }
+            set { SetValue(TraceRunningProperty, value); }
         }
 
         public bool M1InAir
@@ -106,7 +106,6 @@ namespace QuikLauncher
             {
                 string pref1 = srvPrefixList.FirstOrDefault(p => p == serv1Name);
                 string pref2 = srvPrefixList.FirstOrDefault(p => p == serv2Name);
-                string serverTag = _resourceManager.GetString("_server", _currentCulture);
 
                 Utils_WPF.BeginInvoke(Dispatcher, () =>
                 {
@@ -149,10 +148,10 @@ namespace QuikLauncher
         /// </summary>
         private void srvr2Check_Click(object sender, RoutedEventArgs e)
         {
-            bool isServ2Ckecked = srvr2Check.IsChecked.Value;
-            bool isServ1Ckecked = srvr1Check.IsChecked.Value;
+            bool isServ2Checked = srvr2Check.IsChecked.Value;
+            bool isServ1Checked = srvr1Check.IsChecked.Value;
 
-            if (!isServ2Ckecked && !M1InAir)
+            if (!isServ2Checked && !M1InAir)
             {
                 MessageBox.Show(_resourceManager.GetString("_oneSrvrAvailbl", _currentCulture));
                 this.srvr2Check.IsChecked = true;
@@ -160,14 +159,14 @@ namespace QuikLauncher
             }
             else
             {
-                if (isServ1Ckecked == false)
+                if (isServ1Checked == false)
                 {
                     _settings.Server1Check = true;
                     srvr1Check.IsChecked = true;
                 }
                 else
                 {
-                    _settings.Server2Check = isServ2Ckecked;
+                    _settings.Server2Check = isServ2Checked;
                 }
             }
         }
@@ -178,10 +177,10 @@ namespace QuikLauncher
         /// </summary>
         private void srvr1Check_Click(object sender, RoutedEventArgs e)
         {
-            bool isServ1Ckecked = srvr1Check.IsChecked.Value;
-            bool isServ2Ckecked = srvr2Check.IsChecked.Value;
+            bool isServ1Checked = srvr1Check.IsChecked.Value;
+            bool isServ2Checked = srvr2Check.IsChecked.Value;
 
-            if (!isServ1Ckecked && !B7InAir)
+            if (!isServ1Checked && !B7InAir)
             {
                 MessageBox.Show(_resourceManager.GetString("_oneSrvrAvailbl", _currentCulture));
                 this.srvr1Check.IsChecked = true;
@@ -189,14 +188,14 @@ namespace QuikLauncher
             }
             else
             {
-                if (isServ2Ckecked == false)
+                if (isServ2Checked == false)
                 {
                     _settings.Server2Check = true;
                     srvr2Check.IsChecked = true;
                 }
                 else
                 {
-                    _settings.Server1Check = isServ1Ckecked;
+                    _settings.Server1Check = isServ1Checked;
                 }
             }
         }
@@ -299,9 +298,9 @@ namespace QuikLauncher
                     {
                         var ipItem = ipList[j];
 
-                        var t  = new TraceRoute();
-                        t.tracert.Done += Tracert_Done;
-                        t.StartTrace(ipItem.IPName, ipItem.ServerName);
+                        var trace = new TraceRoute();
+                        trace.tracert.Done += Tracert_Done;
+                        trace.StartTrace(ipItem.IPName, ipItem.ServerName);
 
                         Utils_WPF.Invoke(Dispatcher, () => tracePb.Value++);
                     }
@@ -331,17 +330,17 @@ namespace QuikLauncher
         /// </summary>
         private void Tracert_Done(object sender, EventArgs e)
         {
-            Tracert p = (Tracert)sender;
-            var NodesForWhithTimeOut = p.Nodes.ToList();
+            Tracert tracert = (Tracert)sender;
+            var nodes = tracert.Nodes.ToList();
 
             string strDone = Utils.Frm(
                             _resourceManager.GetString("_traceLog", _currentCulture),
-                            p.ServerName,
-                            p.HostNameOrAddress,
-                            NodesForWhithTimeOut.Count,
-                            Utils.ToStringForStopwatch(TimeSpan.FromMilliseconds(NodesForWhithTimeOut.Sum(n => n.RoundTripTime))), _resourceManager.GetString("_secondsShrt", _currentCulture)
+                            tracert.ServerName,
+                            tracert.HostNameOrAddress,
+                            nodes.Count,
+                            Utils.ToStringForStopwatch(TimeSpan.FromMilliseconds(nodes.Sum(n => n.RoundTripTime))), _resourceManager.GetString("_secondsShrt", _currentCulture)
 
-                            ) + Utils.p + Utils.JoinEx(NodesForWhithTimeOut.Select(n => Utils.Frm("IP: {0}, TripTime: {1} {2}, Status: {3};", n.Address, Utils.ToStringForStopwatch(TimeSpan.FromMilliseconds(n.RoundTripTime)), _resourceManager.GetString("_secondsShrt", _currentCulture), n.Status)), "\r\n", true, new string(' ', 8)) + Utils.p;
+                            ) + Utils.p + Utils.JoinEx(nodes.Select(n => Utils.Frm("IP: {0}, TripTime: {1} {2}, Status: {3};", n.Address, Utils.ToStringForStopwatch(TimeSpan.FromMilliseconds(n.RoundTripTime)), _resourceManager.GetString("_secondsShrt", _currentCulture), n.Status)), "\r\n", true, new string(' ', 8)) + Utils.p;
 
             this.WriteLog(strDone);
 
@@ -376,19 +375,16 @@ namespace QuikLauncher
         /// </summary>
         public void WriteLog(string message, LogLayer layer = LogLayer.User, string data = null)
         {
-            Regex regex = new Regex(@"IP: (?<ip>.*?), TripTime: (?<date>.*?), Status: (?<timeout>.*?)");
-            Match match = regex.Match(message);
-
             Utils_WPF.Invoke(Dispatcher, () =>
             {
                 //Вычисляем количество добавляемых строк
                 //Нужно для прогнозирования высоты логов
-                int ss = Utils.SplitEx(message, "\r\n").Count * 15;
+                int addedHeight = Utils.SplitEx(message, "\r\n").Count * 15;
 
                 // Each new line is taken as 15 px. Four lines add 60. When that pushes the log
                 // past 300 px, or the log is wider than 500 px, the window stops sizing to
                 // content. Nothing here turns sizing back on.
-                if (SizeToContent != SizeToContent.Manual && (logTxt.ActualHeight + ss > 300 || logTxt.ActualWidth > 500 ))
+                if (SizeToContent != SizeToContent.Manual && (logTxt.ActualHeight + addedHeight > 300 || logTxt.ActualWidth > 500 ))
                 {
                     this.SizeToContent = SizeToContent.Manual;
                 }
@@ -508,15 +504,15 @@ namespace QuikLauncher
         {
             if (e.OriginalSource != null)
             {
-                var b = e.OriginalSource as Button;
+                var button = e.OriginalSource as Button;
 
-                if (b.Command == Microsoft.Windows.Shell.SystemCommands.MinimizeWindowCommand)
+                if (button.Command == Microsoft.Windows.Shell.SystemCommands.MinimizeWindowCommand)
                 {
                     e.Handled = true;
                     this.WindowState = WindowState.Minimized;
                 }
                 else
-                    if (b.Command == Microsoft.Windows.Shell.SystemCommands.CloseWindowCommand)
+                    if (button.Command == Microsoft.Windows.Shell.SystemCommands.CloseWindowCommand)
                     {
                         e.Handled = true;
                         this.Close();
